@@ -63,25 +63,25 @@ namespace BmPrint
             public string DataType;
         }
 
-        [DllImport("winspool.drv", EntryPoint = "OpenPrinterW", CharSet = CharSet.Unicode, SetLastError = true)]
+        [DllImport("winspool.drv", EntryPoint = "OpenPrinterW", CharSet = CharSet.Unicode)]
         static extern bool OpenPrinter(string name, out IntPtr handle, IntPtr defaults);
 
-        [DllImport("winspool.drv", EntryPoint = "StartDocPrinterW", CharSet = CharSet.Unicode, SetLastError = true)]
+        [DllImport("winspool.drv", EntryPoint = "StartDocPrinterW", CharSet = CharSet.Unicode)]
         static extern int StartDocPrinter(IntPtr handle, int level, [In] DocInfo1 doc);
 
-        [DllImport("winspool.drv", SetLastError = true)]
+        [DllImport("winspool.drv")]
         static extern bool StartPagePrinter(IntPtr handle);
 
-        [DllImport("winspool.drv", SetLastError = true)]
+        [DllImport("winspool.drv")]
         static extern bool WritePrinter(IntPtr handle, byte[] data, int count, out int written);
 
-        [DllImport("winspool.drv", SetLastError = true)]
+        [DllImport("winspool.drv")]
         static extern bool EndPagePrinter(IntPtr handle);
 
-        [DllImport("winspool.drv", SetLastError = true)]
+        [DllImport("winspool.drv")]
         static extern bool EndDocPrinter(IntPtr handle);
 
-        [DllImport("winspool.drv", SetLastError = true)]
+        [DllImport("winspool.drv")]
         static extern bool ClosePrinter(IntPtr handle);
     }
 }
