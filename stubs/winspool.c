@@ -10,7 +10,7 @@ typedef struct { const uint16_t *doc_name, *output_file, *data_type; } DOC_INFO_
 typedef struct { char path[4096]; FILE *job; } PRINTER;
 
 /* UTF-16 to UTF-8, characters of the Basic Multilingual Plane */
-static char *utf8(const uint16_t *s, char *out, char *end)
+static void utf8(const uint16_t *s, char *out, char *end)
 {
     for (; *s && out + 3 < end; s++) {
         if (*s < 0x80) *out++ = (char)*s;
@@ -18,7 +18,6 @@ static char *utf8(const uint16_t *s, char *out, char *end)
         else { *out++ = 0xE0 | *s >> 12; *out++ = 0x80 | (*s >> 6 & 0x3F); *out++ = 0x80 | (*s & 0x3F); }
     }
     *out = 0;
-    return out;
 }
 
 int OpenPrinterW(const uint16_t *name, PRINTER **handle, void *defaults)
