@@ -75,7 +75,7 @@ namespace BmPrint
 
         static Head ReadHead(NetworkStream s)
         {
-            byte[] buf = new byte[16 * 1024 + 4096];
+            byte[] buf = new byte[MaxHead + 4096];
             int len = 0, end = -1;
             while (end < 0)
             {
