@@ -250,7 +250,7 @@ namespace BmPrint
             o["version"] = Version;
             o["printers"] = printers;
             o["scannedAt"] = at == DateTime.MinValue
-                ? (object)null
+                ? null
                 : at.ToString("yyyy-MM-dd'T'HH:mm:ss.fff'Z'");
             return Json.Serialize(o);
         }
